@@ -10,7 +10,8 @@ namespace FUCntr {
             // Visual styles must be enabled before any form is created.
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            System.Windows.Forms.Application.Run(new frmMain());
+            frmMain form = new frmMain();
+            if (!form.IsDisposed) System.Windows.Forms.Application.Run(form);
         }
     }
 }

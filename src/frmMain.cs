@@ -56,12 +56,13 @@ namespace FUCntr
 			// The result is overwritten by the next call without being checked.
 			bool result = myuser.MfgToolProceesIsClosed();
 
-			// On failure Close is called from the constructor, yet execution continues to
-			// mfgApp.Start, so mfgApp may be null or uninitialised there.
+			// On failure the message has been shown and Close disposes the form, so the
+			// constructor returns at once and Main does not run it.
 			result = preparingmfg();
 			if (!result)
 			{
 				this.Close();
+				return;
 			}
 
 			result = mfgApp.Start();
@@ -69,6 +70,7 @@ namespace FUCntr
 			{
 				MessageBox.Show(strings.messagebox_002);
 				this.Close();
+				return;
 			}
 
 			timer1.Enabled = true;
