@@ -118,10 +118,12 @@ namespace FUCntr {
             } else if (line.StartsWith("Error:")) {
                 error = true;
             } else if (line.StartsWith("Progress:")) {
-                string[] values = line.Substring(9).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                ushort value;
-                if (values.Length == 2 && ushort.TryParse(values[0], out value)) progress = value;
-                if (values.Length == 2 && ushort.TryParse(values[1], out value)) taskprogress = value;
+                string[] values = line.Substring(9).Trim().Split(' ');
+                ushort overall, task;
+                if (values.Length == 2 && ushort.TryParse(values[0], out overall) && ushort.TryParse(values[1], out task)) {
+                    progress = overall;
+                    taskprogress = task;
+                }
             }
         }
     }
