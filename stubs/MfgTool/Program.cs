@@ -15,23 +15,22 @@ namespace MfgTool {
         private const int chunk = 32 * 1024;
         private const int pace = 25; // ms per chunk, so that the wizard's download stages can be seen
         private static readonly string device = Environment.GetEnvironmentVariable("MFGTOOL_DEVICE");
+        // The last state reported, so that a device that comes and goes between two looks is
+        // still reported as gone.
+        private static volatile bool reported;
 
         static void Main() {
-            bool connected = Connected();
-            Say(State(connected));
+            Report();
             new Thread(() => {
                 while (true) {
                     Thread.Sleep(200);
-                    if (Connected() != connected) {
-                        connected = !connected;
-                        Say(State(connected));
-                    }
+                    if (Connected() != reported) Report();
                 }
             }) { IsBackground = true }.Start();
 
             string line;
             while ((line = Console.ReadLine()) != null) {
-                if (line == "Scan") Say(State(Connected()));
+                if (line == "Scan") Report();
                 else if (line == "Start") Download();
                 else Say("Unknown command: " + line);
             }
@@ -41,8 +40,11 @@ namespace MfgTool {
             return !string.IsNullOrEmpty(device) && Directory.Exists(device);
         }
 
-        private static string State(bool connected) {
-            return connected ? "Device: connected" : "Device: none";
+        private static void Report() {
+            lock (typeof(Program)) {
+                reported = Connected();
+                Say(reported ? "Device: connected" : "Device: none");
+            }
         }
 
         private static void Say(string line) {
