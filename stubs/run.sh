@@ -4,8 +4,8 @@
 # firmware (random bytes). The device is the folder MFGTOOL_DEVICE names (default: <run>/device),
 # connected while it exists. Needs an X display.
 set -eu
-cd "$(dirname "$0")/.."
 run=$(realpath -m "${RUN_DIR:-/tmp/fucntr-run}")
+cd "$(dirname "$0")/.."
 new=$([ -d "$run" ] || echo yes)
 dotnet build src -nologo -v q -o "$run" >/dev/null
 dotnet build stubs/MfgTool -nologo -v q -o "$run" >/dev/null
