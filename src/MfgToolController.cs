@@ -29,15 +29,7 @@ namespace FUCntr {
 
         public ushort ApplicationTaskProgress { get { return taskprogress; } }
 
-        public bool IS_ALIVE {
-            get {
-                try {
-                    return mfgtool != null && !mfgtool.HasExited;
-                } catch (Exception) {
-                    return false;
-                }
-            }
-        }
+        public bool IS_ALIVE { get { return mfgtool != null && !mfgtool.HasExited; } }
 
         /// <summary>
         /// Removes the old log, checks the sources and copies them into place; stops at the first
