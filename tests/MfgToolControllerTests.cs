@@ -46,8 +46,15 @@ namespace FUCntr.Tests {
             string msg;
             Assert.True(mfgApp.init(out msg), msg);
             Assert.True(mfgApp.Start());
+            return OutputUntil("Device: ");
+        }
+
+        /// <summary>
+        /// The tool's output gathered until it holds the text.
+        /// </summary>
+        private string OutputUntil(string text) {
             string output = "";
-            WaitFor(() => { string str; mfgApp.get_strBuilder(out str); output += str; return output.Contains("Device: "); });
+            WaitFor(() => { string str; mfgApp.get_strBuilder(out str); output += str; return output.Contains(text); });
             return output;
         }
 
@@ -158,8 +165,7 @@ namespace FUCntr.Tests {
 
             mfgApp.SendMsg("hello");
 
-            string output = "";
-            WaitFor(() => { string str; mfgApp.get_strBuilder(out str); output += str; return output.Contains("hello"); });
+            string output = OutputUntil("hello");
             Assert.Equal("Unknown command: hello" + Environment.NewLine, output);
             mfgApp.get_strBuilder(out output);
             Assert.Equal("", output);
