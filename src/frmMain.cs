@@ -477,6 +477,7 @@ namespace FUCntr
 
 				case USER_WIZARD.Error:
 					lblScanNewPort.Visible = false;
+					timer_watchDog.Enabled = false;
 					DownloadingInProgress = false;
 					btnStart.Text = strings.exit;
 					btnStart.Enabled = true;
@@ -759,6 +760,9 @@ namespace FUCntr
 			{
 				this.txtLog.SelectAll();
 				this.txtLog.Copy();
+				// The box takes the focus, so the key-ups of Ctrl and L never arrive here.
+				controlKey = false;
+				LKey = false;
 				MessageBox.Show("The log has been copied to the clipboard");
 			}
 
