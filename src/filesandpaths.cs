@@ -14,8 +14,8 @@ namespace FUCntr {
         private const string logfilename = "mfgtool.log";
         private EnvironmentChecks myuser;
         private string startuppath = version;
-        private string[] myfiles = new string[6];
-        private string[] myfilespath = new string[6];
+        private string[] myfiles = new string[max_files];
+        private string[] myfilespath = new string[max_files];
         private string[] mydirectory = new string[max_directories];
         public FilesAndPaths(string start_Up_Path) {
             startuppath = start_Up_Path;
