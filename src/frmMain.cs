@@ -735,7 +735,7 @@ namespace FUCntr
 
 		{
 
-			if (e.KeyCode == Keys.Next)
+			if (e.KeyCode == Keys.PageDown)
 				pageDownKey = true;
 			if (e.KeyCode == Keys.ControlKey)
 				controlKey = true;
@@ -775,7 +775,7 @@ namespace FUCntr
 		private void ReleaseDebugMode(KeyEventArgs e)
 		{
 
-			if (e.KeyCode == Keys.Next)
+			if (e.KeyCode == Keys.PageDown)
 				pageDownKey = false;
 			if (e.KeyCode == Keys.ControlKey)
 				controlKey = false;
