@@ -645,20 +645,20 @@ namespace FUCntr
 		/// </summary>
 		private void hidList()
 		{
-			UInt16 numberOfGas = 0;
+			UInt16 numberOfInstances = 0;
 			try
 			{
 				ManagementObjectSearcher searcher =
 					new ManagementObjectSearcher("root\\WMI",
 					"SELECT * FROM MSWmi_PnPInstanceNames");
 
-				foreach (ManagementObject queryObj_g in searcher.Get())
+				foreach (ManagementObject queryObj in searcher.Get())
 				{
-					numberOfGas++;
-					string str = Environment.NewLine + queryObj_g["InstanceName"];
+					numberOfInstances++;
+					string str = Environment.NewLine + queryObj["InstanceName"];
 					addToLog(str);
 				}
-				addToLog(Environment.NewLine + numberOfGas);
+				addToLog(Environment.NewLine + numberOfInstances);
 			}
 			catch (ManagementException err)
 			{
