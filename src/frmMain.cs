@@ -655,8 +655,7 @@ namespace FUCntr
 				foreach (ManagementObject queryObj in searcher.Get())
 				{
 					numberOfInstances++;
-					string str = Environment.NewLine + queryObj["InstanceName"];
-					addToLog(str);
+					addToLog(Environment.NewLine + queryObj["InstanceName"]);
 				}
 				addToLog(Environment.NewLine + numberOfInstances);
 			}
@@ -673,8 +672,7 @@ namespace FUCntr
 
 			foreach (var usbDevice in usbDevices)
 			{		
-				string str = Environment.NewLine + usbDevice.DeviceID + "<=>" + usbDevice.PnpDeviceID + "<=>" + usbDevice.Description;
-				addToLog(str);
+				addToLog(Environment.NewLine + usbDevice.DeviceID + "<=>" + usbDevice.PnpDeviceID + "<=>" + usbDevice.Description);
 			}
 		}
 
